@@ -279,7 +279,7 @@ ORDER BY DagNr1900, StemplingID, AnsattNr, Tab2, Tab3, Tab4, Tab5, Tab6, Tab7, T
                 // Worked time per day is the sum of three sources joined with UNION ALL. The first
                 // is MonstringDag with SatsType 2 or 3, leaving out terminal lines of TypeReg 1 to
                 // 3 unless their absence code has type 4. The second is FlexiData with SatsNr
-                // 1000. The third is Tidskonto.ArbeidetTid. For example 450 + 30 + 0 gives Tid 450
+                // 1000. The third is Tidskonto.ArbeidetTid. For example 450 + 30 + 0 gives Tid 480
                 // for that day. Days with no rows in any source are absent from the list, not
                 // returned as 0.
                 String queryString = @"

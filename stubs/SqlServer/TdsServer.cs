@@ -23,7 +23,8 @@ namespace SqlServerStandIn
         public TdsServer(string pgConnectionString)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            this.pgConnectionString = new NpgsqlConnectionStringBuilder(pgConnectionString) { SearchPath = "dbo, pg_catalog, public" }.ConnectionString;
+            // JIT off: compiling GetTReg's query took longer than running it.
+            this.pgConnectionString = new NpgsqlConnectionStringBuilder(pgConnectionString) { SearchPath = "dbo, pg_catalog, public", Options = "-c jit=off" }.ConnectionString;
         }
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;

@@ -1,3 +1,4 @@
+using System.Data.SqlClient;
 using System.Linq;
 using RenvaRel;
 using Xunit;
@@ -39,6 +40,8 @@ public class RegisterTests
         Assert.Equal(new[] { "Navn", "Nr", "VF1" }, felt.Select(f => f.Felt).OrderBy(f => f));
         TabFelt nr = felt.Single(f => f.Felt == "Nr");
         Assert.Equal(("Nummer", ", key:true", ", width:'25%'"), (nr.Navn, nr.Key, nr.Width));
+        // Register 1 has no view: the database's error reaches the caller.
+        Assert.Throws<SqlException>(() => db.Repository(12).GetFelt(1));
     }
 
     [Fact]

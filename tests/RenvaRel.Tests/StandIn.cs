@@ -28,14 +28,14 @@ public class StandIn : IDisposable
     public Repository Repository(int selskap, string bruker = "ola") =>
         new Repository(new DbSession { connectionString = connectionString, selskap = selskap, tab = 2, bruker = bruker });
 
-    /// <summary>Runs SQL on the stand-in's database with the values as $1, $2, ...</summary>
-    public void Sql(string sql, params object[] values)
+    /// <summary>Runs SQL on the stand-in's database with the values as $1, $2, ...; gives the first value it returns.</summary>
+    public object Sql(string sql, params object[] values)
     {
         using var con = new NpgsqlConnection(pg + ";Search Path=dbo");
         con.Open();
         using var cmd = new NpgsqlCommand(sql, con);
         foreach (var v in values) cmd.Parameters.Add(new NpgsqlParameter { Value = v ?? DBNull.Value });
-        cmd.ExecuteNonQuery();
+        return cmd.ExecuteScalar();
     }
 
     void Admin(string sql)
