@@ -192,7 +192,7 @@ namespace SqlServerStandIn
                     pos += (isLong ? 4 : 2) + 5;
                     int length = ReadInt(isLong ? 4 : 2);
                     p.Type = NpgsqlDbType.Text;
-                    if (length != -1 && (isLong || length != 0xFFFF))
+                    if (length != -1) // -1: NULL
                     {
                         p.Value = (type == 0xA7 || type == 0x23 ? Cp1252 : Encoding.Unicode).GetString(msg, pos, length);
                         pos += length;
