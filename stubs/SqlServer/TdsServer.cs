@@ -306,7 +306,7 @@ namespace SqlServerStandIn
                 types.Add(type);
                 meta.Write(new byte[] { 0, 0, 0, 0, 1, 0 });
                 meta.Write(type == typeof(int) ? new byte[] { 0x26, 4 } : type == typeof(short) ? new byte[] { 0x26, 2 }
-                    : type == typeof(long) ? new byte[] { 0x26, 8 } : type == typeof(bool) ? new byte[] { 0x68, 1 }
+                    : type == typeof(bool) ? new byte[] { 0x68, 1 }
                     : new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
                 meta.WriteByte((byte)name.Length);
                 meta.Write(Encoding.Unicode.GetBytes(name));
@@ -320,11 +320,10 @@ namespace SqlServerStandIn
                 {
                     object v = reader.GetValue(i);
                     if (v is DBNull)
-                        Write(types[i] == typeof(int) || types[i] == typeof(short) || types[i] == typeof(long) || types[i] == typeof(bool)
+                        Write(types[i] == typeof(int) || types[i] == typeof(short) || types[i] == typeof(bool)
                             ? new byte[] { 0 } : new byte[] { 0xFF, 0xFF });
                     else if (v is int n) Write(new byte[] { 4 }, BitConverter.GetBytes(n));
                     else if (v is short s) Write(new byte[] { 2 }, BitConverter.GetBytes(s));
-                    else if (v is long l) Write(new byte[] { 8 }, BitConverter.GetBytes(l));
                     else if (v is bool b) Write(new byte[] { 1, (byte)(b ? 1 : 0) });
                     else
                     {
