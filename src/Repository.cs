@@ -65,7 +65,7 @@ namespace RenvaRel
         public int StemplingAttester(int? stemplingID)
         {
             Bruker b = GetBruker();
-            SqlConnection con = GetConnection();
+            using SqlConnection con = GetConnection();
 
             SqlCommand com = new SqlCommand("twStemplingAttester", con);
             con.Open();
@@ -88,7 +88,7 @@ namespace RenvaRel
         {
             try
             {
-                SqlConnection con = GetConnection();
+                using SqlConnection con = GetConnection();
 
                 SqlCommand com = new SqlCommand("twTimelisteLagreTid", con);
                 con.Open();
@@ -130,7 +130,7 @@ namespace RenvaRel
         {
             try
             {
-                SqlConnection con = GetConnection();
+                using SqlConnection con = GetConnection();
                 // Returns one row per day, stamping and dimension combination, with Tid in
                 // minutes: for example 2 hours and 30 minutes from JobbTid give 2*60+30 = 150.
                 // Hours and minutes are summed separately, so minute sums of 60 or more are not
@@ -173,7 +173,7 @@ FROM (SELECT ISNULL(T.AntTimer,0) AS AntTimer, ISNULL(T.AntMin,0) AS AntMin, T.D
          INNER JOIN TerminalInput S ON S.Selskap=T.Selskap AND S.InputLinjeNr=T.ReferanseNr
          INNER MERGE JOIN dbo.twTilgangFinnNrElementerAnsatt(@selskap,@logonNr) TA ON TA.Nr=S.AnsattNr
          CROSS APPLY (SELECT (CASE WHEN (@logonNr='-1') THEN -1 ELSE (SELECT TID FROM Arbeidstaker WHERE (Selskap=@selskap AND AnsattNr=@logonNr)) END) TID) AS AL
-         CROSS APPLY (SELECT CAST(ISNULL(Verdi,0) as int) DagNr1900 FROM Systemoppsett WHERE (Selskap=@selskap AND Innstilling='InnstillingGyldigPeriodeDagNr1900')) AS GyldigPeriode
+         CROSS APPLY (SELECT CAST(ISNULL(MAX(Verdi),0) as int) DagNr1900 FROM Systemoppsett WHERE (Selskap=@selskap AND Innstilling='InnstillingGyldigPeriodeDagNr1900')) AS GyldigPeriode
          CROSS APPLY dbo.twStemplingAttestasjonStatus(S.InputLinjeNr) AS SAS
          CROSS JOIN dbo.twSystemoppsettAttestasjon(@selskap,'Godkjenning') AS SAG
          CROSS JOIN dbo.twSystemoppsettAttestasjon(@selskap,'Innlevering') AS SAI
@@ -225,7 +225,7 @@ ORDER BY DagNr1900, StemplingID, AnsattNr, Tab2, Tab3, Tab4, Tab5, Tab6, Tab7, T
             try
             {
 
-                SqlConnection con = GetConnection();
+                using SqlConnection con = GetConnection();
 
                 con.Open();
 
@@ -275,7 +275,7 @@ ORDER BY DagNr1900, StemplingID, AnsattNr, Tab2, Tab3, Tab4, Tab5, Tab6, Tab7, T
         {
             try
             {
-                SqlConnection con = GetConnection();
+                using SqlConnection con = GetConnection();
                 // Worked time per day is the sum of three sources joined with UNION ALL. The first
                 // is MonstringDag with SatsType 2 or 3, leaving out terminal lines of TypeReg 1 to
                 // 3 unless their absence code has type 4. The second is FlexiData with SatsNr
@@ -339,7 +339,7 @@ ORDER BY DagNr1900
 
         public List<TabFelt> GetFelt(int tab)
         {
-            SqlConnection con = GetConnection();
+            using SqlConnection con = GetConnection();
             // Only the fields Nr, Navn and those starting with VF are listed. The view name is
             // built from the tab number, so tab must name an existing twRegisterFeltTab view.
             SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand(("SELECT Felt, Navn FROM twRegisterFeltTab" + tab.ToString() + " WHERE Selskap=" + dbSession.selskap + "AND ( Felt IN ('Nr','Navn') OR Felt LIKE 'VF%' )"), con)
@@ -359,7 +359,7 @@ ORDER BY DagNr1900
         {
             try
             {
-                SqlConnection con = this.GetConnection();
+                using SqlConnection con = this.GetConnection();
                 SqlCommand com = new SqlCommand(("SELECT AnsattNr, UserLevel FROM Arbeidstaker " +
                                                  " WHERE BrukerNavn =  @brukerNavn" +
                                                  " AND Selskap=" + dbSession.selskap), con)
@@ -423,7 +423,7 @@ ORDER BY DagNr1900
         /// </summary>
         public List<DagTypeDto> GetDagType(int fraDagNr1900, int tilDagNr1900)
         {
-            SqlConnection con = this.GetConnection();
+            using SqlConnection con = this.GetConnection();
             SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand(@"SELECT DagNr1900, DagType, Ukedag 
                                                      FROM DagTyper 
                                                      WHERE DagNr1900 BETWEEN  @fraDagNr1900
@@ -450,7 +450,7 @@ ORDER BY DagNr1900
         public List<STab> GetAnsatte()
         {
             Bruker bruker = this.GetBruker();
-            SqlConnection con = this.GetConnection();
+            using SqlConnection con = this.GetConnection();
 
             // The list is limited to the employees the logged-in user can access. A null AnsattNr
             // is sent as "".
@@ -475,7 +475,7 @@ ORDER BY DagNr1900
         {
             try
             {
-                SqlConnection con = this.GetConnection();
+                using SqlConnection con = this.GetConnection();
                 // Register names are cut to their first 25 characters.
                 SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand(("SELECT Register, Type, SUBSTRING(Navn,1,25) AS Navn, Sortering" +
                                                                                 " FROM twSystemoppsettRegister " +
@@ -512,7 +512,7 @@ ORDER BY DagNr1900
         }
         public List<Saldo> GetSaldo(string userId)
         {
-            SqlConnection con = this.GetConnection();
+            using SqlConnection con = this.GetConnection();
             SqlCommand com = new SqlCommand(("twSP2965"), con)
             {
                 CommandType = CommandType.StoredProcedure
@@ -533,7 +533,7 @@ ORDER BY DagNr1900
 
         public List<Tab> GetTab(int register, string filter, int startIndex, int count, string sorting, out int totalcount)
         {
-            SqlConnection con = this.GetConnection();
+            using SqlConnection con = this.GetConnection();
             SqlCommand com = new SqlCommand(("TabGet"), con)
             {
                 CommandType = CommandType.StoredProcedure
@@ -569,7 +569,7 @@ ORDER BY DagNr1900
         {
             try
             {
-                SqlConnection con = this.GetConnection();
+                using SqlConnection con = this.GetConnection();
                 SqlCommand com = new SqlCommand(("twStemplingVerdikombinasjonTilgang"), con)
                 {
                     CommandType = CommandType.StoredProcedure
@@ -610,7 +610,7 @@ ORDER BY DagNr1900
         {
             try
             {
-                SqlConnection con = GetConnection();
+                using SqlConnection con = GetConnection();
                 SqlCommand com = new SqlCommand("twTabOpprettNy", con);
                 con.Open();
                 com.CommandType = CommandType.StoredProcedure;
@@ -647,7 +647,7 @@ ORDER BY DagNr1900
 
         public int UpdateTab(Tab tab)
         {
-            SqlConnection con = GetConnection();
+            using SqlConnection con = GetConnection();
             SqlCommand updateCommand = new SqlCommand("twTabLagre", con);
             con.Open();
 
@@ -668,7 +668,7 @@ ORDER BY DagNr1900
         /// </summary>
         public int DeleteTab(string Nr)
         {
-            SqlConnection con = GetConnection();
+            using SqlConnection con = GetConnection();
             SqlCommand com = new SqlCommand("twTabSlett", con);
             con.Open();
             com.CommandType = CommandType.StoredProcedure;

@@ -11,12 +11,13 @@ public class TimeRegistrationTests
     public TimeRegistrationTests(StandIn db) => this.db = db;
 
     /// <summary>Employee 1 ("ola"), who may change and approve his own time, a time rate and a project.</summary>
-    Repository Employee(int selskap, int gyldigPeriode = 0)
+    Repository Employee(int selskap, int? gyldigPeriode = 0)
     {
         db.Sql("INSERT INTO Arbeidstaker (Selskap, AnsattNr, Navn, BrukerNavn, TID) VALUES ($1, '1', 'Ola', 'ola', 5)", selskap);
         db.Sql("INSERT INTO Tilgang VALUES ($1, '1', '1', 1, 1, 1, 0, 0)", selskap);
         db.Sql("INSERT INTO Sats VALUES ($1, 10, 2)", selskap);
-        db.Sql("INSERT INTO Systemoppsett VALUES ($1, 'InnstillingGyldigPeriodeDagNr1900', $2)", selskap, gyldigPeriode.ToString());
+        if (gyldigPeriode != null)
+            db.Sql("INSERT INTO Systemoppsett VALUES ($1, 'InnstillingGyldigPeriodeDagNr1900', $2)", selskap, gyldigPeriode.ToString());
         db.Sql("INSERT INTO Tabelldefinisjon (Selskap, TabellNr, Nr, Navn, Aktiv) VALUES ($1, 2, 'P1', 'Prosjekt 1', 1)", selskap);
         return db.Repository(selskap);
     }
@@ -39,11 +40,15 @@ public class TimeRegistrationTests
     }
 
     [Fact]
-    public void GetTReg_forbids_changes_on_or_before_the_valid_period_setting()
+    public void GetTReg_forbids_changes_on_or_before_the_valid_period_setting_and_allows_them_without_it()
     {
         var repository = Employee(21, Dag);
         repository.SaveTReg(Registration(60));
         Assert.Equal(0, Assert.Single(repository.GetTReg("1", Dag, Dag)).KanEndre);
+
+        var unset = Employee(26, null);
+        unset.SaveTReg(Registration(60));
+        Assert.Equal(1, Assert.Single(unset.GetTReg("1", Dag, Dag)).KanEndre);
     }
 
     [Fact]
