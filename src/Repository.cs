@@ -38,7 +38,7 @@ namespace RenvaRel
                 dbSession.selskap, con);
             // A null setting name is sent as an empty string, because a null parameter value would
             // not be passed at all.
-            command.Parameters.Add("innstilling", SqlDbType.VarChar).Value = (object)innstilling ?? "";
+            command.Parameters.Add("innstilling", SqlDbType.VarChar).Value = innstilling ?? "";
             string verdi;
             try
             {
@@ -460,7 +460,7 @@ ORDER BY DagNr1900
                 CommandType = CommandType.Text
             });
             // This null check keeps the parameter from being omitted for a user who was not found.
-            dataAdapter.SelectCommand.Parameters.Add("ansattNr", SqlDbType.VarChar).Value = (object)bruker.AnsattNr ?? "";
+            dataAdapter.SelectCommand.Parameters.Add("ansattNr", SqlDbType.VarChar).Value = bruker.AnsattNr ?? "";
 
             con.Open();
             System.Data.DataSet ds = new DataSet();
@@ -496,7 +496,7 @@ ORDER BY DagNr1900
                 string aListStr = (obj != null) ? obj.ToString() : "";
                 if (aListStr.Length > 0)
                 {
-                    string[] aTab = System.Text.RegularExpressions.Regex.Replace(aListStr, ' '.ToString(), "").Split(',');
+                    string[] aTab = System.Text.RegularExpressions.Regex.Replace(aListStr, " ", "").Split(',');
                     // The filter compares by string, so "02" in the setting would not match
                     // register 2.
                     lst.RemoveAll(t => !aTab.Contains(t.Register.ToString()));

@@ -6,7 +6,7 @@ namespace RenvaRel
         {
             this.Nr = tab.Nr;
             // Names longer than 40 characters are cut to the first 40; a null Navn throws here.
-            this.Navn = tab.Navn.Length > 40 ? tab.Navn.ToString().Substring(0, 40) : tab.Navn;
+            this.Navn = tab.Navn.Length > 40 ? tab.Navn.Substring(0, 40) : tab.Navn;
         }
         public STab()
         {
