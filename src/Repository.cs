@@ -342,7 +342,7 @@ ORDER BY DagNr1900
             using SqlConnection con = GetConnection();
             // Only the fields Nr, Navn and those starting with VF are listed. The view name is
             // built from the tab number, so tab must name an existing twRegisterFeltTab view.
-            SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand(("SELECT Felt, Navn FROM twRegisterFeltTab" + tab.ToString() + " WHERE Selskap=" + dbSession.selskap + "AND ( Felt IN ('Nr','Navn') OR Felt LIKE 'VF%' )"), con)
+            SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand("SELECT Felt, Navn FROM twRegisterFeltTab" + tab.ToString() + " WHERE Selskap=" + dbSession.selskap + "AND ( Felt IN ('Nr','Navn') OR Felt LIKE 'VF%' )", con)
             {
                 CommandType = CommandType.Text
             });
@@ -360,9 +360,9 @@ ORDER BY DagNr1900
             try
             {
                 using SqlConnection con = this.GetConnection();
-                SqlCommand com = new SqlCommand(("SELECT AnsattNr, UserLevel FROM Arbeidstaker " +
+                SqlCommand com = new SqlCommand("SELECT AnsattNr, UserLevel FROM Arbeidstaker " +
                                                  " WHERE BrukerNavn =  @brukerNavn" +
-                                                 " AND Selskap=" + dbSession.selskap), con)
+                                                 " AND Selskap=" + dbSession.selskap, con)
                 {
                     CommandType = CommandType.Text
                 };
@@ -454,7 +454,7 @@ ORDER BY DagNr1900
 
             // The list is limited to the employees the logged-in user can access. A null AnsattNr
             // is sent as "".
-            SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand((@"SELECT Nr, Navn FROM twTilgangFinnNrNavn(" + dbSession.selskap + ", @ansattNr, 1,1,1)")
+            SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand(@"SELECT Nr, Navn FROM twTilgangFinnNrNavn(" + dbSession.selskap + ", @ansattNr, 1,1,1)"
                                                                             , con)
             {
                 CommandType = CommandType.Text
@@ -477,10 +477,10 @@ ORDER BY DagNr1900
             {
                 using SqlConnection con = this.GetConnection();
                 // Register names are cut to their first 25 characters.
-                SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand(("SELECT Register, Type, SUBSTRING(Navn,1,25) AS Navn, Sortering" +
+                SqlDataAdapter dataAdapter = new SqlDataAdapter(new SqlCommand("SELECT Register, Type, SUBSTRING(Navn,1,25) AS Navn, Sortering" +
                                                                                 " FROM twSystemoppsettRegister " +
                                                                                 " WHERE Selskap=" + dbSession.selskap +
-                                                                                "AND Register BETWEEN 2 AND 9"), con)
+                                                                                "AND Register BETWEEN 2 AND 9", con)
                 {
                     CommandType = CommandType.Text
                 });
@@ -492,7 +492,7 @@ ORDER BY DagNr1900
                 // TimeFordelingTabListe holds a comma-separated list of register numbers. Spaces
                 // are removed before splitting, so "2, 4,7" keeps registers 2, 4 and 7. When the
                 // setting is empty or missing, all registers from 2 to 9 are kept.
-                object obj = new SqlCommand(("SELECT IsNull(Verdi,'') FROM Systemoppsett WHERE Innstilling = 'TimeFordelingTabListe' AND Selskap = " + dbSession.selskap), con).ExecuteScalar();
+                object obj = new SqlCommand("SELECT IsNull(Verdi,'') FROM Systemoppsett WHERE Innstilling = 'TimeFordelingTabListe' AND Selskap = " + dbSession.selskap, con).ExecuteScalar();
                 string aListStr = (obj != null) ? obj.ToString() : "";
                 if (aListStr.Length > 0)
                 {
@@ -513,7 +513,7 @@ ORDER BY DagNr1900
         public List<Saldo> GetSaldo(string userId)
         {
             using SqlConnection con = this.GetConnection();
-            SqlCommand com = new SqlCommand(("twSP2965"), con)
+            SqlCommand com = new SqlCommand("twSP2965", con)
             {
                 CommandType = CommandType.StoredProcedure
             };
@@ -534,7 +534,7 @@ ORDER BY DagNr1900
         public List<Tab> GetTab(int register, string filter, int startIndex, int count, string sorting, out int totalcount)
         {
             using SqlConnection con = this.GetConnection();
-            SqlCommand com = new SqlCommand(("TabGet"), con)
+            SqlCommand com = new SqlCommand("TabGet", con)
             {
                 CommandType = CommandType.StoredProcedure
             };
@@ -570,7 +570,7 @@ ORDER BY DagNr1900
             try
             {
                 using SqlConnection con = this.GetConnection();
-                SqlCommand com = new SqlCommand(("twStemplingVerdikombinasjonTilgang"), con)
+                SqlCommand com = new SqlCommand("twStemplingVerdikombinasjonTilgang", con)
                 {
                     CommandType = CommandType.StoredProcedure
                 };
